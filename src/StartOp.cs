@@ -693,7 +693,7 @@ namespace MechanicalHangers
             if (face2.IsValidObject) tsb.AddFace(face2);
         }
 
-        private static ElementId EnsurePreviewMaterial(Document doc, string name, Color color)
+        internal static ElementId EnsurePreviewMaterial(Document doc, string name, Color color)
         {
             var existing = new FilteredElementCollector(doc)
                 .OfClass(typeof(Material))
