@@ -932,6 +932,7 @@ namespace MechanicalHangers
 
             foreach (var g in buckets)
             {
+                foreach (var s in g) { s.U0 = DotXY(s.L.GetEndPoint(0) - g[0].L.GetEndPoint(0), g[0].Vxy); s.U1 = DotXY(s.L.GetEndPoint(1) - g[0].L.GetEndPoint(0), g[0].Vxy); }
                 var ordered = g.OrderBy(x => Math.Min(x.U0, x.U1)).ToList();
 
                 SnapU(ordered, p.SnapTol);
