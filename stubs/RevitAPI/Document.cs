@@ -449,10 +449,10 @@ namespace Autodesk.Revit.DB
 
     public class FailureMessage
     {
-        private readonly FailureSeverity _severity;
-        public FailureMessage(FailureDefinitionId id) { FailureDefinitionId = id; _severity = FailureSeverity.Warning; }
+        public FailureMessage(FailureDefinitionId id) { FailureDefinitionId = id; }
         public FailureDefinitionId FailureDefinitionId { get; }
-        public FailureSeverity GetSeverity() => _severity;
+        /// <summary>The one failure this stand-in defines is a warning.</summary>
+        public FailureSeverity GetSeverity() => FailureSeverity.Warning;
         public string GetDescriptionText() => FailureDefinitionId == BuiltInFailures.InaccurateFailures.InaccurateLine
             ? "Line is slightly off axis and may cause inaccuracies." : "Warning";
     }

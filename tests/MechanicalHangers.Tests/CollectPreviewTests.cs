@@ -74,5 +74,27 @@ namespace MechanicalHangers.Tests
             Assert.Contains("Aktif belge bulunamadı.", Raise(null, "FP-1"));
             Assert.Empty(Previews(host.Doc));
         }
+
+        [Fact]
+        public void SilencerDeletesTheWarningsPostedInItsTransaction()
+        {
+            var doc = new Model().Doc;
+            void PostWarning(bool silenced)
+            {
+                using (var t = new Transaction(doc, "Preview"))
+                {
+                    t.Start();
+                    if (silenced)
+                        t.SetFailureHandlingOptions(t.GetFailureHandlingOptions().SetFailuresPreprocessor(new VisualRunPreview.InaccurateLineSilencer()));
+                    doc.PostFailure(new FailureMessage(BuiltInFailures.InaccurateFailures.InaccurateLine));
+                    Assert.Equal(TransactionStatus.Committed, t.Commit());
+                }
+            }
+
+            PostWarning(silenced: true);
+            Assert.Empty(doc.GetWarnings());
+            PostWarning(silenced: false);
+            Assert.Single(doc.GetWarnings());
+        }
     }
 }
