@@ -765,7 +765,7 @@ namespace MechanicalHangers.HangerGeometry
                 }
             }
 
-            result.HasClash = result.HasHorizontalClash || result.HasVerticalClash;
+            result.HasClash = result.HasClash || result.HasHorizontalClash || result.HasVerticalClash;
             return result;
         }
 
