@@ -887,8 +887,8 @@ namespace MechanicalHangers
                 var p0 = l.GetEndPoint(0);
                 var p1 = l.GetEndPoint(1);
 
-                double uA0 = DotXY(p0 - anchorP0, anchorU);
-                double uA1 = DotXY(p1 - anchorP0, anchorU);
+                double uA0 = DotXY(p0 - anchorP0, v);
+                double uA1 = DotXY(p1 - anchorP0, v);
 
                 double zpA0 = p0.Z - slope * uA0;
                 double zpA1 = p1.Z - slope * uA1;

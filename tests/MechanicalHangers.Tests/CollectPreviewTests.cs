@@ -11,13 +11,13 @@ namespace MechanicalHangers.Tests
     /// <summary>J3: StartOpHandler through its ExternalEvent, with CollectorBridgeFromSystems and VisualRunPreview.</summary>
     public class CollectPreviewTests
     {
-        // Host FP-1: a main through a tee (one run) and a branch (one run). Link FP-2: one 100 ft pipe, moved by the link.
+        // Host FP-1: a main through a tee (one run, its pieces drawn both ways) and a branch (one run). Link FP-2: one 100 ft pipe, moved by the link.
         private static Model HostWithLink()
         {
             var host = new Model("Host");
             host.Pipe("FP-1", P(0, 0, 10), P(9.75, 0, 10));
             host.Fitting("FP-1", PartType.Tee, P(10, 0, 10), P(-0.25, 0, 0), P(0.25, 0, 0), P(0, 0.25, 0));
-            host.Pipe("FP-1", P(10.25, 0, 10), P(20, 0, 10));
+            host.Pipe("FP-1", P(20, 0, 10), P(10.25, 0, 10)); // drawn the other way
             host.Pipe("FP-1", P(10, 0.25, 10), P(10, 10, 10));
             host.ConnectAll();
 
