@@ -1378,7 +1378,7 @@ namespace MechanicalHangers
 
         // 트림된 run(커넥터들)의 각 커넥터 Owner를 {문서,요소ID/UID}로 묶어 반환
         // 러너는 '첫 커넥터 오너' 노드에 부착하면 됨.
-        public static Dictionary<Line, List<OwnerLocator>> BuildLineOwnerMap_DocAwareByEndpointMatch(
+        public static Dictionary<Line, List<MechanicalHangers.OwnerLocator>> BuildLineOwnerMap_DocAwareByEndpointMatch(
             Autodesk.Revit.DB.Document hostDoc,
             List<Line> endToEndLines,
             List<List<Autodesk.Revit.DB.Connector>> trimmedRuns,
@@ -1386,7 +1386,7 @@ namespace MechanicalHangers
             bool uniquePerLine = true,
             bool collapseConsecutiveDuplicates = true)
         {
-            var map = new Dictionary<Line, List<OwnerLocator>>();
+            var map = new Dictionary<Line, List<MechanicalHangers.OwnerLocator>>();
             if (hostDoc == null || endToEndLines == null || trimmedRuns == null) return map;
 
             // 1) 링크 문서 리스트 & 문서→링크 인스턴스 인덱스
@@ -1422,7 +1422,7 @@ namespace MechanicalHangers
                 }
                 if (hit == null) continue;
 
-                var list = new List<OwnerLocator>();
+                var list = new List<MechanicalHangers.OwnerLocator>();
                 var seenUid = uniquePerLine ? new HashSet<string>(StringComparer.Ordinal) : null;
 
                 string lastUid = null;
@@ -1447,7 +1447,7 @@ namespace MechanicalHangers
                             linkInst = insts[0].Id; // 여러 개일 수 있으나, 같은 문서를 여러 인스턴스로 넣은 경우는 드묾
                     }
 
-                    var loc = new OwnerLocator
+                    var loc = new MechanicalHangers.OwnerLocator
                     {
                         IsHost = isHost,
                         ElementId = owner.Id,
@@ -1472,7 +1472,7 @@ namespace MechanicalHangers
         }
 
         // OwnerLocator → 실제 Element로 복원
-        public static Autodesk.Revit.DB.Element ResolveOwner(Autodesk.Revit.DB.Document hostDoc, OwnerLocator ol)
+        public static Autodesk.Revit.DB.Element ResolveOwner(Autodesk.Revit.DB.Document hostDoc, MechanicalHangers.OwnerLocator ol)
         {
             if (hostDoc == null || ol == null) return null;
 

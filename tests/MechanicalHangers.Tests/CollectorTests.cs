@@ -141,6 +141,8 @@ namespace MechanicalHangers.Tests
                 Assert.Equal(rli.Id, o.LinkInstanceId);
                 Assert.Equal("Link", o.DocTitle);
             });
+            // the owners resolve to the linked pipes
+            Assert.Equal(new[] { l1, l2 }, merged.Values.Single().Select(o => FireProtectionConnectorRuns.ResolveOwner(host.Doc, o)));
 
             // not across links: the walk stays on the seed
             p.IncludeAcrossLinks = false;
