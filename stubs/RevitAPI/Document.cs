@@ -122,11 +122,10 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<GraphicsStyleType, int> _weights = new Dictionary<GraphicsStyleType, int>();
         private readonly Document _doc;
 
-        internal Category(Document doc, ElementId id, string name, Category parent) { _doc = doc; Id = id; Name = name; Parent = parent; }
+        internal Category(Document doc, ElementId id, string name) { _doc = doc; Id = id; Name = name; }
 
         public ElementId Id { get; }
         public string Name { get; }
-        public Category Parent { get; }
         public CategoryNameMap SubCategories { get; } = new CategoryNameMap();
         public Color LineColor { get; set; } = new Color(0, 0, 0);
 
@@ -137,7 +136,7 @@ namespace Autodesk.Revit.DB
         {
             if (!_styles.TryGetValue(graphicsStyleType, out var gs))
             {
-                gs = new GraphicsStyle { Name = Name, GraphicsStyleCategory = this, GraphicsStyleType = graphicsStyleType };
+                gs = new GraphicsStyle { Name = Name };
                 _doc.AddElement(gs, null);
                 _styles[graphicsStyleType] = gs;
             }
@@ -145,18 +144,15 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public class CategoryNameMap : IEnumerable<Category>
+    public class CategoryNameMap
     {
         private readonly Dictionary<string, Category> _map = new Dictionary<string, Category>(StringComparer.OrdinalIgnoreCase);
         public bool Contains(string name) => _map.ContainsKey(name);
         public Category this[string name] => _map[name];
-        public int Size => _map.Count;
         internal void Add(Category c) => _map[c.Name] = c;
-        public IEnumerator<Category> GetEnumerator() => _map.Values.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
-    public class Categories : IEnumerable<Category>
+    public class Categories
     {
         private static readonly Dictionary<BuiltInCategory, string> Names = new Dictionary<BuiltInCategory, string>
         {
@@ -181,7 +177,7 @@ namespace Autodesk.Revit.DB
                 if (!_cats.TryGetValue(category, out var c))
                 {
                     if (!Names.TryGetValue(category, out var name)) return null;
-                    _cats[category] = c = new Category(_doc, new ElementId(category), name, null);
+                    _cats[category] = c = new Category(_doc, new ElementId(category), name);
                 }
                 return c;
             }
@@ -190,13 +186,10 @@ namespace Autodesk.Revit.DB
         public Category NewSubcategory(Category parentCategory, string name)
         {
             if (parentCategory.SubCategories.Contains(name)) throw new ArgumentException("The name is already in use for a subcategory.");
-            var sub = new Category(_doc, new ElementId(_doc.NextId()), name, parentCategory);
+            var sub = new Category(_doc, new ElementId(_doc.NextId()), name);
             parentCategory.SubCategories.Add(sub);
             return sub;
         }
-
-        public IEnumerator<Category> GetEnumerator() => Names.Keys.Select(k => this[k]).GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
     }
 
     public class Settings
@@ -321,8 +314,6 @@ namespace Autodesk.Revit.DB
 
         public TransactionStatus Commit() { End(true); return _status = TransactionStatus.Committed; }
         public TransactionStatus RollBack() { End(false); return _status = TransactionStatus.RolledBack; }
-        public TransactionStatus GetStatus() => _status;
-        public bool HasStarted() => _status == TransactionStatus.Started;
 
         public FailureHandlingOptions GetFailureHandlingOptions() => _options;
         public void SetFailureHandlingOptions(FailureHandlingOptions options) => _options = options;
@@ -371,13 +362,6 @@ namespace Autodesk.Revit.DB
         internal override bool Passes(Element e) => e.Category?.Id == _category;
     }
 
-    public class ElementClassFilter : ElementFilter
-    {
-        private readonly Type _type;
-        public ElementClassFilter(Type type) { _type = type; }
-        internal override bool Passes(Element e) => _type.IsInstanceOfType(e);
-    }
-
     public class LogicalOrFilter : ElementFilter
     {
         private readonly List<ElementFilter> _filters;
@@ -403,7 +387,7 @@ namespace Autodesk.Revit.DB
 
         public FilteredElementCollector(Document document) { _doc = document ?? throw new ArgumentNullException(nameof(document)); }
 
-        public FilteredElementCollector OfClass(Type type) => WherePasses(new ElementClassFilter(type));
+        public FilteredElementCollector OfClass(Type type) { _tests.Add(type.IsInstanceOfType); return this; }
         public FilteredElementCollector OfCategory(BuiltInCategory category) => WherePasses(new ElementCategoryFilter(category));
         public FilteredElementCollector WherePasses(ElementFilter filter) { _tests.Add(filter.Passes); return this; }
         public FilteredElementCollector WhereElementIsNotElementType() { _tests.Add(e => !(e is ElementType)); return this; }
@@ -421,9 +405,6 @@ namespace Autodesk.Revit.DB
     {
         private readonly List<Element> _items = new List<Element>();
         public bool Insert(Element e) { if (_items.Contains(e)) return false; _items.Add(e); return true; }
-        public bool Contains(Element e) => _items.Contains(e);
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -434,8 +415,8 @@ namespace Autodesk.Revit.DB
 
     public class FailureDefinitionId
     {
-        public FailureDefinitionId(Guid guid) { Guid = guid; }
-        public Guid Guid { get; }
+        private readonly Guid _guid;
+        public FailureDefinitionId(Guid guid) { _guid = guid; }
     }
 
     public static class BuiltInFailures
@@ -453,8 +434,6 @@ namespace Autodesk.Revit.DB
         public FailureDefinitionId FailureDefinitionId { get; }
         /// <summary>The one failure this stand-in defines is a warning.</summary>
         public FailureSeverity GetSeverity() => FailureSeverity.Warning;
-        public string GetDescriptionText() => FailureDefinitionId == BuiltInFailures.InaccurateFailures.InaccurateLine
-            ? "Line is slightly off axis and may cause inaccuracies." : "Warning";
     }
 
     public class FailureMessageAccessor
@@ -462,8 +441,6 @@ namespace Autodesk.Revit.DB
         internal FailureMessageAccessor(FailureMessage m) { Message = m; }
         internal FailureMessage Message { get; }
         public FailureSeverity GetSeverity() => Message.GetSeverity();
-        public FailureDefinitionId GetFailureDefinitionId() => Message.FailureDefinitionId;
-        public string GetDescriptionText() => Message.GetDescriptionText();
     }
 
     public class FailuresAccessor
@@ -476,7 +453,6 @@ namespace Autodesk.Revit.DB
             if (failure.GetSeverity() != FailureSeverity.Warning) throw new ArgumentException("Only warnings can be deleted.");
             Remaining.Remove(failure.Message);
         }
-        public void DeleteAllWarnings() => Remaining.RemoveAll(f => f.GetSeverity() == FailureSeverity.Warning);
     }
 
     public interface IFailuresPreprocessor

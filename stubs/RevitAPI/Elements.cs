@@ -29,7 +29,6 @@ namespace Autodesk.Revit.DB
         public XYZ Origin => _origin();
         public ConnectorType ConnectorType => ConnectorType.End;
         public MEPSystem MEPSystem { get; internal set; }
-        public bool IsConnected => _refs.Count > 0;
 
         /// <summary>Origin at the connector; BasisZ points out of its owner.</summary>
         public Transform CoordinateSystem
@@ -53,16 +52,12 @@ namespace Autodesk.Revit.DB
             _refs.Add(connector);
             connector._refs.Add(this);
         }
-
-        public void DisconnectFrom(Connector connector) { _refs.Remove(connector); connector._refs.Remove(this); }
     }
 
     public class ConnectorSet : IEnumerable
     {
         private readonly List<Connector> _items = new List<Connector>();
         public bool Insert(Connector c) { if (_items.Contains(c)) return false; _items.Add(c); return true; }
-        public int Size => _items.Count;
-        public bool IsEmpty => _items.Count == 0;
         public IEnumerator GetEnumerator() => _items.GetEnumerator();
     }
 
@@ -247,9 +242,8 @@ namespace Autodesk.Revit.DB
 
     public class Level : Element
     {
-        public double Elevation { get; private set; }
         public static Level Create(Document document, double elevation) =>
-            document.AddElement(new Level { Elevation = elevation, Name = "Level " + elevation.ToString("0.###") }, null);
+            document.AddElement(new Level { Name = "Level " + elevation.ToString("0.###") }, null);
     }
 
     public class RevitLinkInstance : Instance
@@ -270,11 +264,7 @@ namespace Autodesk.Revit.DB
 
     public enum GraphicsStyleType { Projection, Cut }
 
-    public class GraphicsStyle : Element
-    {
-        public Category GraphicsStyleCategory { get; internal set; }
-        public GraphicsStyleType GraphicsStyleType { get; internal set; }
-    }
+    public class GraphicsStyle : Element { }
 
     public class Color
     {
@@ -292,10 +282,10 @@ namespace Autodesk.Revit.DB
 
     public class OverrideGraphicSettings
     {
-        public Color ProjectionLineColor { get; private set; }
-        public int ProjectionLineWeight { get; private set; } = -1;
-        public OverrideGraphicSettings SetProjectionLineColor(Color color) { ProjectionLineColor = color; return this; }
-        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { ProjectionLineWeight = weight; return this; }
+        private Color _lineColor;
+        private int _lineWeight = -1;
+        public OverrideGraphicSettings SetProjectionLineColor(Color color) { _lineColor = color; return this; }
+        public OverrideGraphicSettings SetProjectionLineWeight(int weight) { _lineWeight = weight; return this; }
     }
 
     public enum ViewType { Undefined, FloorPlan, CeilingPlan, EngineeringPlan, AreaPlan, Section, Elevation, ThreeD, DraftingView }
@@ -305,8 +295,6 @@ namespace Autodesk.Revit.DB
         private readonly Dictionary<long, OverrideGraphicSettings> _overrides = new Dictionary<long, OverrideGraphicSettings>();
         public ViewType ViewType { get; internal set; }
         public void SetElementOverrides(ElementId elementId, OverrideGraphicSettings overrides) => _overrides[elementId.Value] = overrides;
-        public OverrideGraphicSettings GetElementOverrides(ElementId elementId) =>
-            _overrides.TryGetValue(elementId.Value, out var o) ? o : new OverrideGraphicSettings();
     }
 
     public class ViewPlan : View
@@ -356,9 +344,8 @@ namespace Autodesk.Revit.DB
 
     public class TessellatedFace
     {
-        public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { Vertices = outerLoopVertices.ToList(); MaterialId = materialId; }
+        public TessellatedFace(IList<XYZ> outerLoopVertices, ElementId materialId) { Vertices = outerLoopVertices.ToList(); }
         internal List<XYZ> Vertices { get; }
-        internal ElementId MaterialId { get; }
         public bool IsValidObject => Vertices.Count >= 3;
     }
 
@@ -396,7 +383,7 @@ namespace Autodesk.Revit.DB
                 var tris = new List<XYZ[]>();
                 foreach (var f in set)
                     for (int i = 1; i + 1 < f.Vertices.Count; i++) tris.Add(new[] { f.Vertices[0], f.Vertices[i], f.Vertices[i + 1] });
-                objects.Add(new Mesh(tris, GraphicsStyleId, set[0].MaterialId));
+                objects.Add(new Mesh(tris, GraphicsStyleId));
             }
             _result = new TessellatedShapeBuilderResult(objects);
         }
@@ -413,21 +400,18 @@ namespace Autodesk.Revit.DB
 
     public class ForgeTypeId
     {
-        internal ForgeTypeId(string typeId, double feetPerUnit) { TypeId = typeId; FeetPerUnit = feetPerUnit; }
-        public string TypeId { get; }
+        internal ForgeTypeId(double feetPerUnit) { FeetPerUnit = feetPerUnit; }
         internal double FeetPerUnit { get; }
     }
 
     public static class UnitTypeId
     {
-        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId("autodesk.unit.unit:millimeters-1.0.1", 1.0 / 304.8);
-        public static ForgeTypeId Feet { get; } = new ForgeTypeId("autodesk.unit.unit:feet-1.0.1", 1.0);
+        public static ForgeTypeId Millimeters { get; } = new ForgeTypeId(1.0 / 304.8);
     }
 
     public static class UnitUtils
     {
         public static double ConvertToInternalUnits(double value, ForgeTypeId unitTypeId) => value * unitTypeId.FeetPerUnit;
-        public static double ConvertFromInternalUnits(double value, ForgeTypeId unitTypeId) => value / unitTypeId.FeetPerUnit;
     }
 }
 
@@ -463,10 +447,8 @@ namespace Autodesk.Revit.DB.Plumbing
     /// <summary>Insulation hosted on a pipe: no location, no connectors.</summary>
     public class PipeInsulation : Element
     {
-        public ElementId HostElementId { get; private set; }
-        public double Thickness { get; private set; }
         public static PipeInsulation Create(Document document, ElementId pipeOrContentElementId, ElementId pipeInsulationTypeId, double thickness) =>
-            document.AddElement(new PipeInsulation { HostElementId = pipeOrContentElementId, Thickness = thickness }, BuiltInCategory.OST_PipeInsulations);
+            document.AddElement(new PipeInsulation(), BuiltInCategory.OST_PipeInsulations);
     }
 }
 

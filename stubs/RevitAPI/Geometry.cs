@@ -27,8 +27,7 @@ namespace Autodesk.Revit.DB
         public double DotProduct(XYZ o) => X * o.X + Y * o.Y + Z * o.Z;
         public XYZ CrossProduct(XYZ o) => new XYZ(Y * o.Z - Z * o.Y, Z * o.X - X * o.Z, X * o.Y - Y * o.X);
         public double DistanceTo(XYZ o) => (this - o).GetLength();
-        public bool IsAlmostEqualTo(XYZ o) => IsAlmostEqualTo(o, 1e-9);
-        public bool IsAlmostEqualTo(XYZ o, double tolerance) => DistanceTo(o) <= tolerance;
+        public bool IsAlmostEqualTo(XYZ o) => DistanceTo(o) <= 1e-9;
         public XYZ Negate() => new XYZ(-X, -Y, -Z);
 
         public static XYZ operator +(XYZ a, XYZ b) => new XYZ(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
@@ -81,15 +80,6 @@ namespace Autodesk.Revit.DB
                 return t;
             }
         }
-
-        /// <summary>this * right: applies right first, then this.</summary>
-        public Transform Multiply(Transform right) => new Transform
-        {
-            Origin = OfPoint(right.Origin),
-            BasisX = OfVector(right.BasisX),
-            BasisY = OfVector(right.BasisY),
-            BasisZ = OfVector(right.BasisZ)
-        };
     }
 
     public abstract class GeometryObject
@@ -103,7 +93,6 @@ namespace Autodesk.Revit.DB
         public abstract XYZ GetEndPoint(int index);
         public abstract double Length { get; }
         public abstract Curve CreateTransformed(Transform t);
-        public bool IsBound => true;
     }
 
     public class Line : Curve
@@ -125,7 +114,6 @@ namespace Autodesk.Revit.DB
         public override XYZ GetEndPoint(int index) => index == 0 ? _p0 : index == 1 ? _p1 : throw new ArgumentOutOfRangeException(nameof(index));
         public override double Length => _p0.DistanceTo(_p1);
         public XYZ Direction => (_p1 - _p0).Normalize();
-        public XYZ Origin => _p0;
         public override Curve CreateTransformed(Transform t) => new Line(t.OfPoint(_p0), t.OfPoint(_p1));
         internal XYZ Evaluate(double u) => _p0 + (_p1 - _p0) * u;
     }
@@ -154,7 +142,6 @@ namespace Autodesk.Revit.DB
         public XYZ Min { get; set; }
         public XYZ Max { get; set; }
         public Transform Transform { get; set; } = Transform.Identity;
-        public bool Enabled { get; set; } = true;
     }
 
     public class Outline
@@ -191,7 +178,6 @@ namespace Autodesk.Revit.DB
         private readonly List<Solid> _symbolSolids;
         private readonly Func<Solid, Solid> _place;
         internal GeometryInstance(List<Solid> symbolSolids, Func<Solid, Solid> place) { _symbolSolids = symbolSolids; _place = place; }
-        public GeometryElement GetSymbolGeometry() => new GeometryElement(_symbolSolids);
         public GeometryElement GetInstanceGeometry() => new GeometryElement(_symbolSolids.Select(_place));
     }
 
@@ -282,12 +268,8 @@ namespace Autodesk.Revit.DB
         }
     }
 
-    public enum SolidCurveIntersectionMode { CurveSegmentsInside, CurveSegmentsOutside }
-
-    public class SolidCurveIntersectionOptions
-    {
-        public SolidCurveIntersectionMode ResultType { get; set; } = SolidCurveIntersectionMode.CurveSegmentsInside;
-    }
+    /// <summary>The pieces inside the solid are what this stand-in gives.</summary>
+    public class SolidCurveIntersectionOptions { }
 
     public class SolidCurveIntersection
     {
@@ -346,12 +328,8 @@ namespace Autodesk.Revit.DB
     public class Mesh : GeometryObject
     {
         private readonly List<XYZ[]> _triangles;
-        internal Mesh(List<XYZ[]> triangles, ElementId graphicsStyleId, ElementId materialId)
-        {
-            _triangles = triangles; GraphicsStyleId = graphicsStyleId; MaterialElementId = materialId;
-        }
+        internal Mesh(List<XYZ[]> triangles, ElementId graphicsStyleId) { _triangles = triangles; GraphicsStyleId = graphicsStyleId; }
         public int NumTriangles => _triangles.Count;
-        public IList<XYZ> Vertices => _triangles.SelectMany(t => t).ToList();
-        public ElementId MaterialElementId { get; }
+        internal IList<XYZ> Vertices => _triangles.SelectMany(t => t).ToList();
     }
 }
