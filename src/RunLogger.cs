@@ -17,11 +17,8 @@ namespace MechanicalHangers
                 Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                 "MechanicalHangers", "Logs");
             Directory.CreateDirectory(folder);
-            FilePath = Path.Combine(folder, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.txt");
-            _writer = new StreamWriter(FilePath, true, Encoding.UTF8);
+            _writer = new StreamWriter(Path.Combine(folder, $"{name}_{DateTime.Now:yyyyMMdd_HHmmss}.txt"), true, Encoding.UTF8);
         }
-
-        public string FilePath { get; }
 
         public void Log(string line) => _writer.WriteLine(line);
 

@@ -105,7 +105,14 @@ namespace Autodesk.Revit.DB
         internal ElementId SystemTypeId;
         internal ElementId TypeId = ElementId.InvalidElementId;
 
-        internal void Init(ElementId systemTypeId, ElementId typeId, XYZ start, XYZ end)
+        internal static T Create<T>(Document doc, T curve, BuiltInCategory category, ElementId systemTypeId, ElementId typeId, XYZ start, XYZ end)
+            where T : MEPCurve
+        {
+            curve.Init(systemTypeId, typeId, start, end);
+            return doc.AddElement(curve, category);
+        }
+
+        private void Init(ElementId systemTypeId, ElementId typeId, XYZ start, XYZ end)
         {
             SystemTypeId = systemTypeId; TypeId = typeId ?? ElementId.InvalidElementId;
             Location = new LocationCurve(Line.CreateBound(start, end));
@@ -424,12 +431,8 @@ namespace Autodesk.Revit.DB.Plumbing
 {
     public class Pipe : MEPCurve
     {
-        public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
-        {
-            var p = new Pipe();
-            p.Init(systemTypeId, pipeTypeId, startPoint, endPoint);
-            return document.AddElement(p, BuiltInCategory.OST_PipeCurves);
-        }
+        public static Pipe Create(Document document, ElementId systemTypeId, ElementId pipeTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
+            Create(document, new Pipe(), BuiltInCategory.OST_PipeCurves, systemTypeId, pipeTypeId, startPoint, endPoint);
     }
 
     public class PipingSystemType : MEPSystemType
@@ -456,12 +459,8 @@ namespace Autodesk.Revit.DB.Mechanical
 {
     public class Duct : MEPCurve
     {
-        public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint)
-        {
-            var d = new Duct();
-            d.Init(systemTypeId, ductTypeId, startPoint, endPoint);
-            return document.AddElement(d, BuiltInCategory.OST_DuctCurves);
-        }
+        public static Duct Create(Document document, ElementId systemTypeId, ElementId ductTypeId, ElementId levelId, XYZ startPoint, XYZ endPoint) =>
+            Create(document, new Duct(), BuiltInCategory.OST_DuctCurves, systemTypeId, ductTypeId, startPoint, endPoint);
     }
 }
 

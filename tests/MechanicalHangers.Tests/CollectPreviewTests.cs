@@ -76,6 +76,19 @@ namespace MechanicalHangers.Tests
         }
 
         [Fact]
+        public void BridgeDryRunOnlyLogsTheSeeds()
+        {
+            var host = HostWithLink();
+            using (var log = new RunLogger("Placement_DryRun"))
+                Assert.Empty(CollectorBridgeFromSystems.RunFromSystemNames(new UIDocument(host.Doc), new[] { "FP-1", "FP-2" },
+                    new UiCollectorSettings(), log, dryRun: true, keepDraftModelCurves: false, gapMaxFt: 25.0));
+            string text = File.ReadAllText(NewestLog("Placement_DryRun_"));
+            Assert.Contains("=== SYSTEM: FP-1 === seeds=4 (dry run)", text);
+            Assert.Contains("=== SYSTEM: FP-2 === seeds=1 (dry run)", text);
+            Assert.DoesNotContain("merged", text);
+        }
+
+        [Fact]
         public void SilencerDeletesTheWarningsPostedInItsTransaction()
         {
             var doc = new Model().Doc;
