@@ -430,7 +430,7 @@ namespace MechanicalHangers
                     if (lenB < 1e-8) { trace.DegenerateLine++; continue; }
 
                     double sA = (la.GetEndPoint(1).Z - la.GetEndPoint(0).Z) / lenA;
-                    double sB = (lb.GetEndPoint(1).Z - lb.GetEndPoint(0).Z) / lenB;
+                    double sB = (lb.GetEndPoint(1).Z - lb.GetEndPoint(0).Z) / lenB * Math.Sign(DotXY(va, vb));
                     if (Math.Abs(sA - sB) > p.SlopeTol) { trace.SlopeFail++; continue; }
 
                     var P0 = la.GetEndPoint(0);
@@ -914,7 +914,7 @@ namespace MechanicalHangers
                 foreach (var g in buckets)
                 {
                     if (!SameDirection(g[0].Vxy, s.Vxy, p.DirTolDeg)) continue;
-                    if (Math.Abs(g[0].Slope - s.Slope) > p.SlopeTol) continue;
+                    if (Math.Abs(g[0].Slope - s.Slope * Math.Sign(DotXY(g[0].Vxy, s.Vxy))) > p.SlopeTol) continue;
                     if (MaxZpDelta(g, s) > p.ZTol) continue;
                     if (!LateralConsent3D(g, s, p.LateralTol)) continue;
 

@@ -713,6 +713,7 @@ namespace MechanicalHangers.HangerGeometry
         {
             // Ana modelde çakışma kontrolü
             var result = CheckClash(doc, insertionPoint, bounds, excludeElementIds, true, true, pipeDiameterFt, upperLevelZ);
+            int hostHorizontal = result.HorizontalClashElements.Count, hostVertical = result.VerticalClashElements.Count;
 
             // Linkli modelleri kontrol et
             var linkInstances = new FilteredElementCollector(doc)
@@ -766,6 +767,15 @@ namespace MechanicalHangers.HangerGeometry
             }
 
             result.HasClash = result.HasClash || result.HasHorizontalClash || result.HasVerticalClash;
+            if (result.HorizontalClashElements.Count > hostHorizontal || result.VerticalClashElements.Count > hostVertical)
+            {
+                var parts = new List<string>();
+                if (result.HasHorizontalClash)
+                    parts.Add($"Yatay({result.HorizontalClashElements.Count} eleman)");
+                if (result.HasVerticalClash)
+                    parts.Add($"Dikey({result.VerticalClashElements.Count} eleman)");
+                result.Message = $"Çakışma: {string.Join(", ", parts)}";
+            }
             return result;
         }
 

@@ -70,11 +70,11 @@ namespace MechanicalHangers.Tests
         [Fact]
         public void SlopedPiecesMergeWhateverLineCameFirst()
         {
-            // a flat pipe along X is met first, then two pieces of one sloped line along Y
+            // a flat pipe along X is met first, then two pieces of one sloped line along Y, the second drawn the other way
             var m = new Model();
             var x = m.Pipe("FP", P(-10, 0, 10), P(0, 0, 10));
             var y1 = m.Pipe("FP", P(5, 0, 10), P(5, 10, 10.1));
-            var y2 = m.Pipe("FP", P(5, 10, 10.1), P(5, 20, 10.2));
+            var y2 = m.Pipe("FP", P(5, 20, 10.2), P(5, 10, 10.1));
             m.ConnectAll();
 
             Assert.Equal(Sorted(Run(P(-10, 0, 10), P(0, 0, 10), x.Id), Run(P(5, 0, 10), P(5, 20, 10.2), y1.Id, y2.Id)), Collect(m, x, y1));

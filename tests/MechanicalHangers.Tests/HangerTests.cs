@@ -216,6 +216,7 @@ namespace MechanicalHangers.Tests
             Assert.True(r.HasClash);
             Assert.Equal(new[] { duct.Id }, r.HorizontalClashElements);
             Assert.Empty(r.VerticalClashElements);
+            Assert.Equal("Çakışma: Yatay(1 eleman)", r.Message);
         }
 
         [Fact]
