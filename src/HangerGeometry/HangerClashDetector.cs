@@ -57,7 +57,7 @@ namespace MechanicalHangers.HangerGeometry
             bool checkHorizontal = true,
             bool checkVertical = true,
             double pipeDiameterFt = 0,
-            double upperLevelZ = 0)
+            double upperLevelZ = double.NaN)
         {
             var result = new ClashResult();
             
@@ -266,7 +266,7 @@ namespace MechanicalHangers.HangerGeometry
             }
 
             // === UPPER LEVEL'A KADAR UZAT ===
-            if (upperLevelZ > 0 && upperLevelZ > rodOutline.MaximumPoint.Z)
+            if (upperLevelZ > rodOutline.MaximumPoint.Z)
             {
                 var extendedMax = new XYZ(rodOutline.MaximumPoint.X, rodOutline.MaximumPoint.Y, upperLevelZ);
                 rodOutline = new Outline(rodOutline.MinimumPoint, extendedMax);
@@ -586,9 +586,8 @@ namespace MechanicalHangers.HangerGeometry
                 }
 
                 // Element geometrisinde solid ara ve boolean intersection yap
-                foreach (GeometryObject geomObj in geomElem)
+                foreach (Solid elemSolid in geomElem.SelectMany(GetSolidsFromGeometryObject))
                 {
-                    Solid elemSolid = GetSolidFromGeometryObject(geomObj);
                     if (elemSolid == null || elemSolid.Volume < 1e-9)
                         continue;
 
@@ -622,13 +621,13 @@ namespace MechanicalHangers.HangerGeometry
         }
 
         /// <summary>
-        /// GeometryObject'den solid çıkar (GeometryInstance içindeki geometriyi de kontrol eder)
+        /// GeometryObject'den solid'leri çıkar (GeometryInstance içindeki tüm solid'ler dahil)
         /// </summary>
-        private static Solid GetSolidFromGeometryObject(GeometryObject geomObj)
+        private static IEnumerable<Solid> GetSolidsFromGeometryObject(GeometryObject geomObj)
         {
             // Direkt solid
             if (geomObj is Solid solid)
-                return solid;
+                yield return solid;
 
             // GeometryInstance içindeki geometri (family types)
             if (geomObj is GeometryInstance geomInstance)
@@ -640,13 +639,11 @@ namespace MechanicalHangers.HangerGeometry
                     {
                         if (instObj is Solid instSolid && instSolid.Volume > 1e-9)
                         {
-                            return instSolid;
+                            yield return instSolid;
                         }
                     }
                 }
             }
-
-            return null;
         }
 
         /// <summary>
@@ -709,7 +706,7 @@ namespace MechanicalHangers.HangerGeometry
             HangerBounds bounds,
             ICollection<ElementId> excludeElementIds = null,
             double pipeDiameterFt = 0,
-            double upperLevelZ = 0)
+            double upperLevelZ = double.NaN)
         {
             // Ana modelde çakışma kontrolü
             var result = CheckClash(doc, insertionPoint, bounds, excludeElementIds, true, true, pipeDiameterFt, upperLevelZ);
@@ -732,8 +729,8 @@ namespace MechanicalHangers.HangerGeometry
                 var linkInsertionPoint = linkTransform.Inverse.OfPoint(insertionPoint);
 
                 // Upper level Z'yi de link koordinatına dönüştür
-                double linkUpperLevelZ = 0;
-                if (upperLevelZ > 0)
+                double linkUpperLevelZ = double.NaN;
+                if (!double.IsNaN(upperLevelZ))
                 {
                     var upperPt = new XYZ(insertionPoint.X, insertionPoint.Y, upperLevelZ);
                     linkUpperLevelZ = linkTransform.Inverse.OfPoint(upperPt).Z;

@@ -365,7 +365,9 @@ namespace MechanicalHangers.HangerGeometry
             result.Width = preciseWidth;
             result.Depth = preciseDepth;
             result.CenterPoint = clampCenter;
-            result.TopZ = allHits.Max(p => p.Z);
+            // Merkeze yakın hit'ler (DetectRod'un rod bölgesi) rod tepesine çarpar; clamp üstü dışarıdaki hit'lerden
+            var clampHits = allHits.Where(p => Math.Sqrt(Math.Pow(p.X - centerX, 2) + Math.Pow(p.Y - centerY, 2)) >= maxRadius * 0.3).ToList();
+            result.TopZ = (clampHits.Count > 0 ? clampHits : allHits).Max(p => p.Z);
             result.BottomZ = allHits.Min(p => p.Z);
             result.Message = $"OK: {preciseWidth*304.8:F0}x{preciseDepth*304.8:F0}mm";
 
@@ -940,7 +942,7 @@ namespace MechanicalHangers.HangerGeometry
                         result = united;
                     }
                 }
-                catch { }
+                catch { return null; }
             }
             return result;
         }

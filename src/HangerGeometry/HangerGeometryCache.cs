@@ -36,7 +36,7 @@ namespace MechanicalHangers.HangerGeometry
                 };
             }
 
-            string docId = doc.Title ?? doc.PathName ?? "unknown";
+            string docId = doc.PathName + "|" + doc.Title;
             if (docId != _lastDocumentId)
             {
                 ClearCache();

@@ -35,10 +35,9 @@ namespace MechanicalHangers.Tests
             var b = HangerGeometryCache.GetBounds(m.Doc, sym);
 
             Assert.True(b.IsValid, b.Message);
-            // X/Y as built. Z: the top scan also hits the rod top, so the clamp height is capped at 2 x its width (1.2 ft,
-            // not the built 0.3 ft) and the rod starts there and runs to the geometry's top.
-            AssertBox(b.ClampBounds, P(-0.3, -0.1, 0), P(0.3, 0.1, 1.2));
-            AssertBox(b.RodBounds, P(-0.03, -0.03, 1.2), P(0.03, 0.03, 2.3));
+            // as built: the rod's top, hit by the scan near the centre, is not taken for the clamp's top
+            AssertBox(b.ClampBounds, P(-0.3, -0.1, 0), P(0.3, 0.1, 0.3));
+            AssertBox(b.RodBounds, P(-0.03, -0.03, 0.3), P(0.03, 0.03, 2.3));
             Assert.True(sym.IsActive);
             Assert.Equal(0, Instances(m.Doc));
             Assert.False(m.Doc.IsModifiable);
@@ -84,7 +83,7 @@ namespace MechanicalHangers.Tests
             Assert.Equal(1, HangerGeometryCache.CacheCount);
             string info = HangerGeometryCache.GetCacheDebugInfo(m.Doc);
             Assert.Contains($"[{sym.Id.Value}] Hanger : M8", info);
-            Assert.Contains("Clamp(183x61x366mm), Rod(18x18x335mm)", info);
+            Assert.Contains("Clamp(183x61x91mm), Rod(18x18x610mm)", info);
 
             HangerGeometryCache.InvalidateType(sym.Id);
             Assert.False(HangerGeometryCache.IsCached(sym));
