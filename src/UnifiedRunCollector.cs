@@ -76,8 +76,9 @@ namespace MechanicalHangers
             LastTrace = trace;
 
             var hostDoc = uiDoc.Document;
-            var raw = SegmentCollectorWithExpansion(hostDoc, seeds, p, trace);
-            var merged = BuildMerged(hostDoc, raw, p, trace);
+            var bridged = new HashSet<string>(); // gate'ten gecen komsu parca ciftleri (PieceKey|PieceKey)
+            var raw = SegmentCollectorWithExpansion(hostDoc, seeds, p, trace, bridged);
+            var merged = BuildMerged(hostDoc, raw, p, trace, bridged);
             return merged;
         }
 
@@ -120,7 +121,7 @@ namespace MechanicalHangers
             {
                 string name = (e.Name ?? "").ToUpperInvariant();
                 string fam = ((e as FamilyInstance)?.Symbol?.Family?.Name ?? "").ToUpperInvariant();
-                if (name.Contains("ELBOW") || name.Contains("DİRSEK") || fam.Contains("ELBOW") || fam.Contains("DİRSEK")) return true;
+                if (name.Contains("ELBOW") || name.Contains("DİRSEK") || name.Contains("DIRSEK") || fam.Contains("ELBOW") || fam.Contains("DİRSEK") || fam.Contains("DIRSEK")) return true;
             }
             return false;
         }
@@ -144,7 +145,8 @@ namespace MechanicalHangers
             Document hostDoc,
             IEnumerable<Seed> seedItems,
             Params p,
-            TraceReport trace)
+            TraceReport trace,
+            HashSet<string> bridged)
         {
             var q = new Queue<(Document doc, ElementId elemId, Transform toHost, ElementId linkInstId, bool isHost)>();
             var visited = new HashSet<string>(); // "uid#docTitle#isHost"
@@ -195,14 +197,16 @@ namespace MechanicalHangers
                 }
 
                 // 2) Komsulari topla/ilerlet - bypass destekli
-                foreach (var nb in GetNeighborsWithSprinklerBypassV2(hostDoc, cur, toHost, p.IncludeAcrossLinks, trace))
+                foreach (var nb in GetNeighborsWithSprinklerBypassV2(hostDoc, cur, toHost, linkInstId, p.IncludeAcrossLinks, trace))
                 {
                     var other = nb.Element;
                     if (other == null) continue;
                     if (IsInsulation(other)) continue;
                     if (IsEquipment(other)) continue; // Equipment connector'u da olsa ilerleme
 
-                    if (!PassesGate(cur, other, nb.FromToHost, nb.ToHost, p, trace)) continue;
+                    if (!IsSprinkler(cur) && !PassesGate(cur, other, nb.FromToHost, nb.ToHost, p, trace)) continue;
+                    string a = PieceKey(cur.UniqueId, linkInstId), b = PieceKey(other.UniqueId, nb.LinkInstanceId);
+                    bridged.Add(a + "|" + b); bridged.Add(b + "|" + a);
 
                     EnqueueIfNew(q, visited, nb.SourceDoc, other, nb.ToHost, nb.LinkInstanceId, nb.IsHost, trace);
                 }
@@ -243,10 +247,11 @@ namespace MechanicalHangers
     Document hostDoc,
     Element e,
     Transform eToHost,
+    ElementId eLinkInstId,
     bool includeAcrossLinks,
     TraceReport trace)
         {
-            foreach (var t in RawConnectorNeighbors(hostDoc, e, includeAcrossLinks))
+            foreach (var t in RawConnectorNeighbors(hostDoc, e, eToHost, eLinkInstId, includeAcrossLinks))
             {
                 var other = t.other;
                 var toHost = t.toHost;
@@ -261,7 +266,7 @@ namespace MechanicalHangers
 
                     // Sprinkler'a bağlanan sonraki eleman(lar): sprinkler'ı atla,
                     // asıl nesneyi bulmak için sprinkler'ın diğer connector'larını tara.
-                    foreach (var t2 in RawConnectorNeighbors(hostDoc, other, includeAcrossLinks))
+                    foreach (var t2 in RawConnectorNeighbors(hostDoc, other, toHost, linkInstId, includeAcrossLinks))
                     {
                         var other2 = t2.other;
                         var toHost2 = t2.toHost;
@@ -274,7 +279,7 @@ namespace MechanicalHangers
                         if (IsSprinkler(other2))
                         {
                             trace.SprinklerBypassHits++;
-                            foreach (var t3 in RawConnectorNeighbors(hostDoc, other2, includeAcrossLinks))
+                            foreach (var t3 in RawConnectorNeighbors(hostDoc, other2, toHost2, linkInstId2, includeAcrossLinks))
                             {
                                 var other3 = t3.other;
                                 var toHost3 = t3.toHost;
@@ -345,7 +350,7 @@ namespace MechanicalHangers
         /// Insulation atlanır; sprinkler de dönebilir. Çağıran taraf karar verir.
         /// </summary>
         private static IEnumerable<(Element other, Transform toHost, ElementId linkInstId, bool isHost)>
-            RawConnectorNeighbors(Document hostDoc, Element e, bool includeAcrossLinks)
+            RawConnectorNeighbors(Document hostDoc, Element e, Transform eToHost, ElementId eLinkInstId, bool includeAcrossLinks)
         {
             IList<Connector> cs = GetAllConnectors(e);
 
@@ -368,7 +373,8 @@ namespace MechanicalHangers
                     }
                     else if (includeAcrossLinks && otherDoc.IsLinked)
                     {
-                        var linkInfo = FindLinkInfo(hostDoc, otherDoc);
+                        // e ile ayni link dokumanindaki komsu, e'nin link instance'inda kalir
+                        var linkInfo = otherDoc.Equals(e.Document) ? new LinkInfo { RliId = eLinkInstId, ToHost = eToHost } : FindLinkInfo(hostDoc, otherDoc);
                         if (linkInfo != null)
                         {
                             yield return (other, linkInfo.ToHost, linkInfo.RliId, false);
@@ -378,14 +384,14 @@ namespace MechanicalHangers
             }
         }
 
-        private sealed class LinkInfo
+        internal sealed class LinkInfo
         {
             public ElementId RliId;
             public Transform ToHost;
         }
 
         /// <summary>RevitLinkInstance'i linkDoc ile eslestirip GetTotalTransform + Id doner.</summary>
-        private static LinkInfo FindLinkInfo(Document hostDoc, Document linkDoc)
+        internal static LinkInfo FindLinkInfo(Document hostDoc, Document linkDoc)
         {
             var rlis = new FilteredElementCollector(hostDoc).OfClass(typeof(RevitLinkInstance));
             foreach (RevitLinkInstance rli in rlis)
@@ -711,7 +717,7 @@ namespace MechanicalHangers
             }
         }
 
-        private static List<List<Seg>> ChainByGapDynamic(List<Seg> ordered, double gapTolStatic)
+        private static List<List<Seg>> ChainByGapDynamic(List<Seg> ordered, double gapTolStatic, HashSet<string> bridged)
         {
             var chains = new List<List<Seg>>();
             if (ordered.Count == 0) return chains;
@@ -725,8 +731,11 @@ namespace MechanicalHangers
                 var s = ordered[i];
                 double u0 = Math.Min(s.U0, s.U1);
 
+                // dinamik bosluk yalnizca yuruyuste birbirine gecilen parcalar icin (ornegin aradaki sprinkler)
                 double g = NearestEndpointGap(lastL, s.L);
-                double gapTolDyn = Math.Max(gapTolStatic, g + MmToFt(0.1));
+                var prev = cur[cur.Count - 1].Owner;
+                bool walked = bridged.Contains(PieceKey(prev.UniqueId, prev.LinkInstanceId) + "|" + PieceKey(s.Owner.UniqueId, s.Owner.LinkInstanceId));
+                double gapTolDyn = walked ? Math.Max(gapTolStatic, g + MmToFt(0.1)) : gapTolStatic;
 
                 if (u0 - curEnd <= gapTolDyn)
                 {
@@ -791,6 +800,8 @@ namespace MechanicalHangers
                 trace.VisitedTotal = visited.Count;
             }
         }
+
+        private static string PieceKey(string uid, ElementId linkInstId) => uid + "#" + linkInstId;
 
         public static double MmToFt(double mm) => mm * (1.0 / 304.8);
 
@@ -862,7 +873,8 @@ namespace MechanicalHangers
             Document hostDoc,
             IEnumerable<(Line line, OwnerLocator owner)> raw,
             Params p,
-            TraceReport trace)
+            TraceReport trace,
+            HashSet<string> bridged)
         {
             var segs = new List<Seg>();
             XYZ anchorP0 = null;
@@ -937,7 +949,7 @@ namespace MechanicalHangers
 
                 SnapU(ordered, p.SnapTol);
 
-                var chains = ChainByGapDynamic(ordered, p.GapTol);
+                var chains = ChainByGapDynamic(ordered, p.GapTol, bridged);
                 trace.Chains += chains.Count;
 
                 foreach (var chain in chains)

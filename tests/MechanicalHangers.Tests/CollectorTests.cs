@@ -68,6 +68,17 @@ namespace MechanicalHangers.Tests
         }
 
         [Fact]
+        public void FarApartPiecesOnOneAxisStayTwoLines()
+        {
+            var m = new Model();
+            var p1 = m.Pipe("FP", P(0, 0, 10), P(10, 0, 10));
+            var p2 = m.Pipe("FP", P(30, 0, 10), P(40, 0, 10));
+
+            Assert.Equal(Sorted(Run(P(0, 0, 10), P(10, 0, 10), p1.Id), Run(P(30, 0, 10), P(40, 0, 10), p2.Id)), Collect(m, p1, p2));
+            Assert.Equal(1, Trace.Buckets);
+        }
+
+        [Fact]
         public void SlopedPiecesMergeWhateverLineCameFirst()
         {
             // a flat pipe along X is met first, then two pieces of one sloped line along Y, the second drawn the other way
@@ -148,6 +159,13 @@ namespace MechanicalHangers.Tests
             p.IncludeAcrossLinks = false;
             Assert.Equal(new[] { Run(P(5, 50, 12), P(5, 60, 12), l1.Id) },
                 Runs(UnifiedRunCollector.CollectAndMergeFromSeeds(new UIDocument(host.Doc), new[] { seed }, p)));
+
+            // the link placed a second time: a seed there keeps its neighbours in that placement
+            var rli2 = RevitLinkInstance.Create(host.Doc, link.Doc, Transform.CreateTranslation(P(0, -50, 0)));
+            var seed2 = new UnifiedRunCollector.Seed { Doc = link.Doc, Id = l1.Id, ToHost = rli2.GetTotalTransform(), LinkInstanceId = rli2.Id, IsHost = false };
+            var second = UnifiedRunCollector.CollectAndMergeFromSeeds(new UIDocument(host.Doc), new[] { seed2 }, new UnifiedRunCollector.Params());
+            Assert.Equal(new[] { Run(P(0, -50, 0), P(20, -50, 0), l1.Id, l2.Id) }, Runs(second));
+            Assert.All(second.Values.Single(), o => Assert.Equal(rli2.Id, o.LinkInstanceId));
         }
     }
 }
