@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Text;
 using Autodesk.Revit.DB;
 
@@ -229,7 +230,11 @@ namespace MechanicalHangers
                 for (int i = 0; i < path.Count; i++)
                 {
                     if (allConnByKey.TryGetValue(path[i], out var rec))
+                    {
                         connList.Add(rec.Connector);
+                        WorldOrigins.Remove(rec.Connector);
+                        WorldOrigins.Add(rec.Connector, rec.WorldOrigin);
+                    }
                 }
 
                 if (connList.Count >= 2)
@@ -251,6 +256,11 @@ namespace MechanicalHangers
         }
 
         
+
+        // run 커넥터의 host 좌표 (링크는 GetTotalTransform 적용); run을 받는 함수들은 WorldOrigin으로 읽음
+        private static readonly ConditionalWeakTable<Connector, XYZ> WorldOrigins = new ConditionalWeakTable<Connector, XYZ>();
+
+        private static XYZ WorldOrigin(Connector c) => WorldOrigins.TryGetValue(c, out var p) ? p : c.Origin;
 
         private sealed class ConnWorldRec
         {
@@ -635,7 +645,7 @@ namespace MechanicalHangers
                 for (int i = 0; i < run.Count; i++)
                 {
                     var c = run[i];
-                    var p = c.Origin;
+                    var p = WorldOrigin(c);
 
                     // owner id (예외는 호출부에서 방지)
                     sb.Append("  [" + i + "] ");
@@ -670,7 +680,7 @@ namespace MechanicalHangers
                 }
 
                 var c0 = run[0]; var cn = run[run.Count - 1];
-                sb.AppendLine("  Start=" + FormatXYZ(c0.Origin) + "  End=" + FormatXYZ(cn.Origin));
+                sb.AppendLine("  Start=" + FormatXYZ(WorldOrigin(c0)) + "  End=" + FormatXYZ(WorldOrigin(cn)));
                 sb.AppendLine("  Total length ≈ " + sum.ToString("F4", CultureInfo.InvariantCulture) + " ft");
                 sb.AppendLine();
             }
@@ -736,8 +746,8 @@ namespace MechanicalHangers
                 {
                     if (run == null || run.Count < 2) continue;
 
-                    var start = run[0].Origin;
-                    var end = run[run.Count - 1].Origin;
+                    var start = WorldOrigin(run[0]);
+                    var end = WorldOrigin(run[run.Count - 1]);
 
                     if (start.IsAlmostEqualTo(end)) continue; // 제로길이 방지
 
@@ -1175,8 +1185,8 @@ namespace MechanicalHangers
                 var run = trimmedRuns[r];
                 if (run == null || run.Count < 2) continue;
 
-                var start = run[0].Origin;
-                var end = run[run.Count - 1].Origin;
+                var start = WorldOrigin(run[0]);
+                var end = WorldOrigin(run[run.Count - 1]);
 
                 if (skipZeroLength && start.IsAlmostEqualTo(end)) continue;
 
@@ -1208,8 +1218,8 @@ namespace MechanicalHangers
                     continue;
                 }
 
-                var start = run[0].Origin;
-                var end = run[run.Count - 1].Origin;
+                var start = WorldOrigin(run[0]);
+                var end = WorldOrigin(run[run.Count - 1]);
                 double len = start.DistanceTo(end);
 
                 sb.Append("RUN #").Append(r.ToString(CultureInfo.InvariantCulture))
@@ -1272,8 +1282,8 @@ namespace MechanicalHangers
                 var run = trimmedRuns[r];
                 if (run == null || run.Count < 2) continue;
 
-                XYZ s = run[0].Origin;
-                XYZ e = run[run.Count - 1].Origin;
+                XYZ s = WorldOrigin(run[0]);
+                XYZ e = WorldOrigin(run[run.Count - 1]);
                 if (s.IsAlmostEqualTo(e)) continue; // 제로길이 런 방지
 
                 Line hit = null;
@@ -1407,8 +1417,8 @@ namespace MechanicalHangers
                 var run = trimmedRuns[r];
                 if (run == null || run.Count < 2) continue;
 
-                var s = run[0].Origin;
-                var e = run[run.Count - 1].Origin;
+                var s = WorldOrigin(run[0]);
+                var e = WorldOrigin(run[run.Count - 1]);
                 if (s.IsAlmostEqualTo(e)) continue;
 
                 Line hit = null;
@@ -1438,7 +1448,7 @@ namespace MechanicalHangers
 
                     if (uniquePerLine) seenUid.Add(uid);
 
-                    bool isHost = ReferenceEquals(owner.Document, hostDoc);
+                    bool isHost = owner.Document.Equals(hostDoc);
                     ElementId linkInst = ElementId.InvalidElementId;
                     if (!isHost)
                     {

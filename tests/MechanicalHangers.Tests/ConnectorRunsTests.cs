@@ -130,6 +130,8 @@ namespace MechanicalHangers.Tests
 
             var map = R.BuildLineOwnerMap_DocAwareByEndpointMatch(n.Host.Doc, lines, trimmed);
 
+            Assert.True(lines[2].GetEndPoint(1).IsAlmostEqualTo(P(20, 20, 10))); // the linked pipe's end, moved by the link
+
             var locs = map[lines[2]];
             Assert.Equal(2, locs.Count);
             Assert.True(locs[0].IsHost && locs[0].ElementId == n.C.Id && locs[0].LinkInstanceId == ElementId.InvalidElementId);
