@@ -41,6 +41,7 @@ namespace MechanicalHangers
             public string SystemName;
             public ElementId ElementId;
             public Line Line;
+            public Document Doc; // the document of ElementId (host or link)
         }
 
         public class HatRun
@@ -50,6 +51,7 @@ namespace MechanicalHangers
             public Line Axis;
             public List<Line> Segments = new List<Line>();
             public List<ElementId> ElementIds = new List<ElementId>();
+            public List<Document> Docs = new List<Document>(); // the document of each of ElementIds
         }
 
         public static void Init(UIApplication app)
@@ -117,7 +119,7 @@ namespace MechanicalHangers
                 WriteHatRunsLog_Text(hatRuns.GroupBy(h => h.SystemName).ToDictionary(g => g.Key, g => g.ToList()));
 
                 // 7. Draw hat preview geometry in the model
-                DrawHatPreview(doc, hatRuns, 10.0, true);
+                DrawHatPreview(doc, hatRuns, _previewTriSizeMm, _clearPreviousPreview);
 
                 // 8. Summary - only shown ONCE at the end
                 int totalPipes = MHRunStore.Runs.Sum(r => r.PipeIds?.Count ?? 0);
@@ -191,14 +193,14 @@ namespace MechanicalHangers
                 debugLines.AppendLine($"Total SystemLines: {systemLines.Count}");
 
                 // Filter out zero-length segments
-                var segments = new List<(ElementId Id, XYZ A, XYZ B)>();
+                var segments = new List<(ElementId Id, XYZ A, XYZ B, Document Doc)>();
                 foreach (var sl in systemLines)
                 {
                     var L = sl.Line;
                     var a = L.GetEndPoint(0);
                     var b = L.GetEndPoint(1);
                     if (a.IsAlmostEqualTo(b)) continue;
-                    segments.Add((sl.ElementId, a, b));
+                    segments.Add((sl.ElementId, a, b, sl.Doc));
                     debugLines.AppendLine($"  SEG: Id={sl.ElementId.IntegerValue}, A=({a.X*304.8:F1},{a.Y*304.8:F1},{a.Z*304.8:F1}), B=({b.X*304.8:F1},{b.Y*304.8:F1},{b.Z*304.8:F1})");
                 }
 
@@ -270,6 +272,7 @@ namespace MechanicalHangers
                         {
                             hr.Segments.Add(Line.CreateBound(segments[idx].A, segments[idx].B));
                             hr.ElementIds.Add(segments[idx].Id);
+                            hr.Docs.Add(segments[idx].Doc);
                         }
                         allHatRuns.Add(hr);
                     }
@@ -578,9 +581,10 @@ namespace MechanicalHangers
 
                 // make sure we only keep actual pipes
                 var unique = new HashSet<int>();
-                foreach (var eid in hr.ElementIds)
+                for (int k = 0; k < hr.ElementIds.Count; k++)
                 {
-                    var mec = doc.GetElement(eid);
+                    var eid = hr.ElementIds[k];
+                    var mec = (hr.Docs.ElementAtOrDefault(k) ?? doc).GetElement(eid);
                     if (!(mec is Pipe)) continue;
                     int key = eid.IntegerValue;
                     if (unique.Add(key)) run.PipeIds.Add(eid);
@@ -751,7 +755,11 @@ namespace MechanicalHangers
                     // SKIP ELBOWS - they are ONLY junction markers, never placed for now
                     if (IsElbow(e)) continue;
 
+                    int first = list.Count;
                     ProduceLinesForElement(sysName, e, list);
+                    // link elements: link coordinates -> host coordinates
+                    var toHost = UnifiedRunCollector.FindLinkInfo(doc, e.Document)?.ToHost ?? Transform.Identity;
+                    for (int k = first; k < list.Count; k++) { list[k].Doc = e.Document; list[k].Line = (Line)list[k].Line.CreateTransformed(toHost); }
                 }
             }
 
@@ -1121,7 +1129,7 @@ namespace MechanicalHangers
                 if (!IsPhysicalConnector(w)) return -1;
                 
                 string uid = own.UniqueId ?? own.Id.IntegerValue.ToString();
-                string key = uid + ":" + w.GetHashCode();
+                string key = uid + ":" + w.Id;
 
                 if (indexOf.TryGetValue(key, out int existingId)) return existingId;
 
@@ -1204,7 +1212,7 @@ namespace MechanicalHangers
 
                         Element oOwn = other.Owner;
                         if (oOwn == null) continue;
-                        if (e.Document != oOwn.Document) continue; // Must exist in same doc
+                        if (!e.Document.Equals(oOwn.Document)) continue; // Must exist in same doc
                         if (!(oOwn is Pipe || (oOwn.Category != null && oOwn.Category.Id.IntegerValue == (int)BuiltInCategory.OST_PipeFitting))) continue;
 
                         int j = AddNode(oOwn, other);
@@ -1747,7 +1755,7 @@ namespace MechanicalHangers
                         var ps = L.GetEndPoint(0);
                         var pe = L.GetEndPoint(1);
 
-                        var el = doc.GetElement(sl.ElementId);
+                        var el = (sl.Doc ?? doc).GetElement(sl.ElementId);
                         string catName = el?.Category?.Name ?? "";
 
                         int portCount = 0;
@@ -1906,7 +1914,7 @@ namespace MechanicalHangers
                         result[Display] = list;
                     }
 
-                    var visited = new HashSet<ElementId>(list.Select(el => el.Id));
+                    var visited = new HashSet<ElementId>(list.Where(el => el.Document.Equals(doc)).Select(el => el.Id));
                     var queue = new Queue<ElementId>();
 
                     ElementSet systemElements = null;
@@ -1944,7 +1952,7 @@ namespace MechanicalHangers
 
                                 var other = rc.Owner;
                                 if (other == null) continue;
-                                if (other.Document != doc) continue;
+                                if (!other.Document.Equals(doc)) continue;
                                 if (!elemMap.ContainsKey(other.Id)) continue;
 
                                 XYZ rcOrigin;
@@ -1959,7 +1967,7 @@ namespace MechanicalHangers
                         }
                     }
 
-                    list.Clear();
+                    list.RemoveAll(el => el.Document.Equals(doc));
                     foreach (var id in visited)
                         list.Add(elemMap[id]);
                 }
@@ -2492,7 +2500,7 @@ namespace MechanicalHangers
 
                             var otherElem = other.Owner;
                             if (otherElem == null) continue;
-                            if (otherElem.Document != doc) continue;
+                            if (!otherElem.Document.Equals(doc)) continue;
                             if (!idToElem.ContainsKey(otherElem.Id)) continue;
 
                             XYZ otherOrigin;

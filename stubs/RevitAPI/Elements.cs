@@ -26,6 +26,7 @@ namespace Autodesk.Revit.DB
         internal Connector(Element owner, Func<XYZ> origin, Func<XYZ> outward) { Owner = owner; _origin = origin; _out = outward; }
 
         public Element Owner { get; }
+        public int Id { get; internal set; }
         public XYZ Origin => _origin();
         public ConnectorType ConnectorType => ConnectorType.End;
         public MEPSystem MEPSystem { get; internal set; }
@@ -63,7 +64,7 @@ namespace Autodesk.Revit.DB
 
     public class ConnectorManager
     {
-        internal ConnectorManager(Element owner, IEnumerable<Connector> connectors) { Owner = owner; foreach (var c in connectors) Connectors.Insert(c); }
+        internal ConnectorManager(Element owner, IEnumerable<Connector> connectors) { Owner = owner; int id = 0; foreach (var c in connectors) { c.Id = id++; Connectors.Insert(c); } }
         public Element Owner { get; }
         public ConnectorSet Connectors { get; } = new ConnectorSet();
     }

@@ -79,6 +79,21 @@ namespace MechanicalHangers.Tests
         }
 
         [Fact]
+        public void PipesOfALinkedModelAreFoundInTheLinkAndRunInHostCoordinates()
+        {
+            var link = new Model("Link");
+            var l1 = link.Pipe("FP-L", P(0, 0, 0), P(10, 0, 0));
+            var l2 = link.Pipe("FP-L", P(10, 0, 0), P(20, 0, 0));
+            RevitLinkInstance.Create(_m.Doc, link.Doc, Transform.CreateTranslation(P(0, 30, 12)));
+
+            Start(_m.Doc, new UIDocument(_m.Doc), "FP-L");
+
+            var run = Assert.Single(MHRunStore.Runs);
+            Assert.Equal(new[] { l1.Id, l2.Id }, run.PipeIds);
+            Assert.True(run.StartPoint.IsAlmostEqualTo(P(0, 30, 12)) && run.EndPoint.IsAlmostEqualTo(P(20, 30, 12)));
+        }
+
+        [Fact]
         public void NoDocumentGivesTheErrorAndTheApplicationsDocumentIsTheFallback()
         {
             Assert.Contains("No active document found.", Start(null, null, "FP-1"));
