@@ -162,7 +162,7 @@ namespace MechanicalHangers
         }
 
         /// <summary>
-        /// Step 5b: Build HatRuns from SystemLines using endpoint connectivity.
+        /// Build HatRuns from SystemLines using endpoint connectivity.
         /// Each HatRun contains ALL segments in a collinear chain.
         /// </summary>
         private static List<HatRun> BuildHatRunsFromSystemLines(
@@ -172,7 +172,7 @@ namespace MechanicalHangers
 
             double tolMm = 1.0;
             double tolFt = tolMm / 304.8;
-            double angTolRad = 3.0 * Math.PI / 180.0;
+            double angTolRad = AngleTolDeg * Math.PI / 180.0;
 
             // Debug log - write to file for analysis
             var logPath = Path.Combine(
@@ -325,8 +325,7 @@ namespace MechanicalHangers
 
         private static bool PointsConnected(XYZ a, XYZ b)
         {
-            double tol = ConnTolFt;
-            return a.DistanceTo(b) <= tol;
+            return a.DistanceTo(b) <= ConnTolFt;
         }
 
         private static string WriteHatRunsLog_Text(Dictionary<string, List<HatRun>> bySystem)
@@ -777,7 +776,7 @@ namespace MechanicalHangers
             if (hostElements == null || hostElements.Count == 0)
                 return runs;
 
-            // Step 1-4: Build connector graph and extract runs using endpoint connectivity
+            // Build connector graph and extract runs using endpoint connectivity
             BuildConnectorGraph(doc, hostElements);
 
             if (_nodes == null || _nodes.Count == 0)
@@ -785,7 +784,7 @@ namespace MechanicalHangers
 
             var rawRuns = ExtractRunsFromConnectorGraph();
 
-            // Step 5: Convert RunSeg objects to MHRun objects
+            // Convert RunSeg objects to MHRun objects
             runs = ConvertRunsToMH(doc, rawRuns);
 
             return runs;
@@ -802,21 +801,21 @@ namespace MechanicalHangers
                 .WhereElementIsNotElementType()
                 .ToElementIds();
 
-            var fittings = new FilteredElementCollector(doc)
+            var pipes = new FilteredElementCollector(doc)
                 .OfClass(typeof(Pipe))
                 .WhereElementIsNotElementType()
                 .ToElements()
                 .Where(e => !sprinklers.Contains(e.Id))
                 .ToList();
 
-            var accessories = new FilteredElementCollector(doc)
+            var fittings = new FilteredElementCollector(doc)
                 .OfCategory(BuiltInCategory.OST_PipeFitting)
                 .WhereElementIsNotElementType()
                 .ToElements()
                 .Where(e => !sprinklers.Contains(e.Id))
                 .ToList();
 
-            var all = fittings.Concat(accessories).ToList();
+            var all = pipes.Concat(fittings).ToList();
 
             if (_selectedLower != null && _selectedLower.Count > 0)
             {
@@ -1121,21 +1120,21 @@ namespace MechanicalHangers
             int nextId = 0;
 
             // 1. Create nodes for all connectors
-            int AddNode(Element own, Connector w)
+            int AddNode(Element own, Connector conn)
             {
-                if (own == null || w == null) return -1;
+                if (own == null || conn == null) return -1;
                 
                 // Skip connectors whose origin cannot be read
-                if (!IsPhysicalConnector(w)) return -1;
+                if (!IsPhysicalConnector(conn)) return -1;
                 
                 string uid = own.UniqueId ?? own.Id.IntegerValue.ToString();
-                string key = uid + ":" + w.Id;
+                string key = uid + ":" + conn.Id;
 
                 if (indexOf.TryGetValue(key, out int existingId)) return existingId;
 
                 // Double-check valid connector before accessing Origin
                 XYZ p;
-                try { p = w.Origin; }
+                try { p = conn.Origin; }
                 catch { return -1; }
 
                 var node = new ConnNode
@@ -1143,7 +1142,7 @@ namespace MechanicalHangers
                     Id = nextId++,
                     Owner = own,
                     OwnerId = own.Id,
-                    Conn = w,
+                    Conn = conn,
                     P = p,
                     IsPipe = own is Pipe,
                     IsElbow = IsElbow(own),
@@ -1286,10 +1285,10 @@ namespace MechanicalHangers
                 MarkEdgeVisited(prev, curr);
                 seg.Edges.Add(Tuple.Create(prev, curr));
 
-                var pND = _nodes[prev];
-                var pNC = _nodes[curr];
+                var prevNode = _nodes[prev];
+                var currNode = _nodes[curr];
 
-                var pv = pNC.P - pND.P;
+                var pv = currNode.P - prevNode.P;
                 double pvLen = pv.GetLength();
                 if (pvLen < 1e-9) break;
 
@@ -1317,9 +1316,9 @@ namespace MechanicalHangers
                 seg.NodeIds.Add(curr);
 
                 bool hasFittingClosure = false;
-                if (pNC.IsPipe)
+                if (currNode.IsPipe)
                 {
-                    foreach (var neigh in pNC.Neigh.Distinct())
+                    foreach (var neigh in currNode.Neigh.Distinct())
                     {
                         var n = _nodes[neigh];
                         if (n.IsElbow || n.IsCap)
@@ -1337,7 +1336,7 @@ namespace MechanicalHangers
                 }
                 if (hasFittingClosure) break;
 
-                var nextNeighbors = pNC.Neigh
+                var nextNeighbors = currNode.Neigh
                     .Distinct()
                     .Where(x => x >= 0 && x < _nodes.Count && x != prev)
                     .Where(x => !IsEdgeVisited(curr, x))
@@ -1350,19 +1349,18 @@ namespace MechanicalHangers
                     best = nextNeighbors[0];
                 else
                 {
-                    XYZ seedDir = dirXYSeed;
                     double bestAngle = double.MaxValue;
                     int bestNext = -1;
 
                     foreach (var nx in nextNeighbors)
                     {
-                        var pN = _nodes[nx];
-                        var dirN = pN.P - pNC.P;
+                        var nextNode = _nodes[nx];
+                        var dirN = nextNode.P - currNode.P;
                         var flatN = new XYZ(dirN.X, dirN.Y, 0);
                         if (flatN.GetLength() < 1e-9) continue;
 
                         XYZ dirXYN = flatN.Normalize();
-                        double dot = seedDir.DotProduct(dirXYN);
+                        double dot = dirXYSeed.DotProduct(dirXYN);
                         dot = Math.Max(-1.0, Math.Min(1.0, dot));
                         double angleDeg = Math.Acos(Math.Abs(dot)) * 180.0 / Math.PI;
 
@@ -1429,8 +1427,8 @@ namespace MechanicalHangers
                 // Get geometry from first two nodes
                 var p0 = _nodes[seg.NodeIds[0]];
                 var p1 = _nodes[seg.NodeIds[1]];
-                var vFlat = p1.P - p0.P;
-                var flatV = new XYZ(vFlat.X, vFlat.Y, 0);
+                var v = p1.P - p0.P;
+                var flatV = new XYZ(v.X, v.Y, 0);
                 if (flatV.GetLength() < 1e-9) continue; // Invalid geometry
 
                 var dirXY = flatV.Normalize();
@@ -1500,8 +1498,7 @@ namespace MechanicalHangers
         private static bool PointsClose(XYZ a, XYZ b)
         {
             // Points are close if they're within the connector tolerance
-            double tol = ConnTolFt;
-            return a.DistanceTo(b) <= tol;
+            return a.DistanceTo(b) <= ConnTolFt;
         }
 
         private static XYZ DirNormalized(XYZ from, XYZ to)
@@ -1541,12 +1538,12 @@ namespace MechanicalHangers
         {
             try
             {
-                var folder2 = Path.Combine(
+                var folder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
                     "MechanicalHangers", "Logs");
-                Directory.CreateDirectory(folder2);
+                Directory.CreateDirectory(folder);
 
-                string logPath = Path.Combine(folder2, $"MH_NewRuns_{DateTime.Now:yyyyMMdd_HHmmss}.csv");
+                string logPath = Path.Combine(folder, $"MH_NewRuns_{DateTime.Now:yyyyMMdd_HHmmss}.csv");
                 using (var sw = new StreamWriter(logPath))
                 {
                     sw.WriteLine("RunId,PipeCount,StartElemId,EndElemId,StartX,StartY,StartZ,EndX,EndY,EndZ,PipeIds");
@@ -1751,7 +1748,7 @@ namespace MechanicalHangers
                     foreach (var sl in lines)
                     {
                         if (sl?.Line == null) continue;
-                        var L = (Curve)sl.Line;
+                        var L = sl.Line;
                         var ps = L.GetEndPoint(0);
                         var pe = L.GetEndPoint(1);
 
@@ -1767,12 +1764,12 @@ namespace MechanicalHangers
                         double lenMm = L.Length / FtPerMm;
 
                         sw.WriteLine($"[{idx}]");
-                        string typeName = "";
+                        string partName = "";
                         if (el is FamilyInstance fi && fi.MEPModel is MechanicalFitting mf)
                         {
-                            typeName = mf.PartType.ToString();
+                            partName = mf.PartType.ToString();
                         }
-                        sw.WriteLine($"ELEM: {sl.ElementId.IntegerValue}  CAT: {catName}  PART: {typeName} CONN: {portCount}");
+                        sw.WriteLine($"ELEM: {sl.ElementId.IntegerValue}  CAT: {catName}  PART: {partName} CONN: {portCount}");
                         sw.WriteLine($"LINE: ({ps.X:F3}, {ps.Y:F3}, {ps.Z:F3}) -> " +
                                      $"({pe.X:F3}, {pe.Y:F3}, {pe.Z:F3})");
                         sw.WriteLine($"LEN_mm: {lenMm:F1}");
@@ -1905,13 +1902,13 @@ namespace MechanicalHangers
 
                 foreach (var sys in allSystems)
                 {
-                    string Display = (sys.Name ?? "").Trim();
-                    if (string.IsNullOrWhiteSpace(Display)) continue;
+                    string display = (sys.Name ?? "").Trim();
+                    if (string.IsNullOrWhiteSpace(display)) continue;
 
-                    if (!result.TryGetValue(Display, out var list))
+                    if (!result.TryGetValue(display, out var list))
                     {
                         list = new List<Element>();
-                        result[Display] = list;
+                        result[display] = list;
                     }
 
                     var visited = new HashSet<ElementId>(list.Where(el => el.Document.Equals(doc)).Select(el => el.Id));
@@ -2377,8 +2374,6 @@ namespace MechanicalHangers
             var result = new List<XYZ>();
             if (e == null) return result;
 
-            double tol = ConnTolFt;
-
             foreach (var c in SafeConnectorsOf(e))
             {
                 if (c == null) continue;
@@ -2389,7 +2384,7 @@ namespace MechanicalHangers
                 bool dup = false;
                 foreach (var p in result)
                 {
-                    if (origin.DistanceTo(p) <= tol)
+                    if (origin.DistanceTo(p) <= ConnTolFt)
                     {
                         dup = true;
                         break;
@@ -2483,7 +2478,7 @@ namespace MechanicalHangers
                     var curId = queue.Dequeue();
                     if (!idToElem.TryGetValue(curId, out var cur)) continue;
 
-                    foreach (Connector c in SafeConnectorsOf(cur))
+                    foreach (var c in SafeConnectorsOf(cur))
                     {
                         ConnectorSet allRefs = null;
                         try { allRefs = c.AllRefs; }
