@@ -78,8 +78,7 @@ namespace MechanicalHangers
             var hostDoc = uiDoc.Document;
             var bridged = new HashSet<string>(); // gate'ten gecen komsu parca ciftleri (PieceKey|PieceKey)
             var raw = SegmentCollectorWithExpansion(hostDoc, seeds, p, trace, bridged);
-            var merged = BuildMerged(hostDoc, raw, p, trace, bridged);
-            return merged;
+            return BuildMerged(hostDoc, raw, p, trace, bridged);
         }
 
         // ================== Sinif/dokuman yardimcilari ==================
@@ -87,7 +86,7 @@ namespace MechanicalHangers
         private static bool IsSprinklerLike(Element e)
         {
             var cat = e?.Category;
-            return cat != null && cat.Id.IntegerValue == -2008099; // OST_Sprinklers
+            return cat != null && cat.Id.IntegerValue == (int)BuiltInCategory.OST_Sprinklers;
         }
 
         private static bool IsInsulationLike(Element e)
@@ -95,8 +94,7 @@ namespace MechanicalHangers
             var cat = e?.Category;
             if (cat == null) return false;
             int id = cat.Id.IntegerValue;
-            // OST_PipeInsulations / OST_DuctInsulations
-            return id == -2008122 || id == -2008123;
+            return id == (int)BuiltInCategory.OST_PipeInsulations || id == (int)BuiltInCategory.OST_DuctInsulations;
         }
 
         private static bool IsFabricationLike(Element e)
@@ -197,7 +195,7 @@ namespace MechanicalHangers
                 }
 
                 // 2) Komsulari topla/ilerlet - bypass destekli
-                foreach (var nb in GetNeighborsWithSprinklerBypassV2(hostDoc, cur, toHost, linkInstId, p.IncludeAcrossLinks, trace))
+                foreach (var nb in GetNeighborsWithSprinklerBypass(hostDoc, cur, toHost, linkInstId, p.IncludeAcrossLinks, trace))
                 {
                     var other = nb.Element;
                     if (other == null) continue;
@@ -243,7 +241,7 @@ namespace MechanicalHangers
         /// (en fazla iki ardışık sprinkler atlanır, başlangıç elemanına geri dönüş yok sayılır).
         /// Gap testi çağıran tarafta PassesGate ile yapılır.
         /// </remarks>
-        private static IEnumerable<Neighbor> GetNeighborsWithSprinklerBypassV2(
+        private static IEnumerable<Neighbor> GetNeighborsWithSprinklerBypass(
     Document hostDoc,
     Element e,
     Transform eToHost,
@@ -352,9 +350,7 @@ namespace MechanicalHangers
         private static IEnumerable<(Element other, Transform toHost, ElementId linkInstId, bool isHost)>
             RawConnectorNeighbors(Document hostDoc, Element e, Transform eToHost, ElementId eLinkInstId, bool includeAcrossLinks)
         {
-            IList<Connector> cs = GetAllConnectors(e);
-
-            foreach (var c in cs)
+            foreach (var c in GetAllConnectors(e))
             {
                 var refs = c?.AllRefs;
                 if (refs == null) continue;
@@ -411,18 +407,18 @@ namespace MechanicalHangers
             var infoA = TryGetCenterLinesInfo(a);
             var infoB = TryGetCenterLinesInfo(b);
 
-            var lesA = infoA.lines.Select(l => (Line)l.CreateTransformed(aToHost)).ToList();
-            var lesB = infoB.lines.Select(l => (Line)l.CreateTransformed(bToHost)).ToList();
+            var linesA = infoA.lines.Select(l => (Line)l.CreateTransformed(aToHost)).ToList();
+            var linesB = infoB.lines.Select(l => (Line)l.CreateTransformed(bToHost)).ToList();
 
-            if (lesA.Count == 0 || lesB.Count == 0)
+            if (linesA.Count == 0 || linesB.Count == 0)
             {
                 trace.DegenerateLine++;
                 return false;
             }
 
-            foreach (var la in lesA)
+            foreach (var la in linesA)
             {
-                foreach (var lb in lesB)
+                foreach (var lb in linesB)
                 {
                     var va = NormalizeXY(la.Direction);
                     var vb = NormalizeXY(lb.Direction);
@@ -556,12 +552,12 @@ namespace MechanicalHangers
             {
                 var p0 = l.GetEndPoint(0);
                 var p1 = l.GetEndPoint(1);
-                var key = de(p0, p1);
+                var key = OrderEndpoints(p0, p1);
                 if (set.Add(key)) yield return l;
             }
         }
 
-        internal static (XYZ a, XYZ b) de(XYZ a, XYZ b)
+        internal static (XYZ a, XYZ b) OrderEndpoints(XYZ a, XYZ b)
         {
             if (a.X > b.X || (Math.Abs(a.X - b.X) < 1E-9 && (a.Y > b.Y || (Math.Abs(a.Y - b.Y) < 1E-9 && a.Z > b.Z))))
                 return (b, a);
@@ -626,7 +622,7 @@ namespace MechanicalHangers
             return Math.Acos(dotFlip) * (180.0 / Math.PI) <= tolDeg;
         }
 
-        private static bool LateralConsent3D(List<Seg> group, Seg s, double lateralTol)
+        private static bool LateralCloseToGroup3D(List<Seg> group, Seg s, double lateralTol)
         {
             var rep = group[0].L;
             double a = DistanceToLine3D(rep, s.L.GetEndPoint(0));
@@ -928,7 +924,7 @@ namespace MechanicalHangers
                     if (!SameDirection(g[0].Vxy, s.Vxy, p.DirTolDeg)) continue;
                     if (Math.Abs(g[0].Slope - s.Slope * Math.Sign(DotXY(g[0].Vxy, s.Vxy))) > p.SlopeTol) continue;
                     if (MaxZpDelta(g, s) > p.ZTol) continue;
-                    if (!LateralConsent3D(g, s, p.LateralTol)) continue;
+                    if (!LateralCloseToGroup3D(g, s, p.LateralTol)) continue;
 
                     g.Add(s);
                     placed = true;
