@@ -94,42 +94,38 @@ namespace MechanicalHangers
             {
                 var pack = packs[pi];
 
-                var sysownermap = pack.SystemOwnerMap;
-
                 for (int wi = 0; wi < pack.Conns.Count; wi++)
                 {
-                    var rwc = pack.Conns[wi];
-                    ConnectorSet allRefConers = rwc.Connector.AllRefs;
-                    if (allRefConers != null )
+                    var rec = pack.Conns[wi];
+                    ConnectorSet allRefs = rec.Connector.AllRefs;
+                    if (allRefs != null )
                     {        
-                        foreach (  Connector allRefConer in allRefConers)
+                        foreach (  Connector refConn in allRefs)
                         {
-                            if (allRefConer != null && allRefConer.Owner != null)
+                            if (refConn != null && refConn.Owner != null)
                             {
-                                int ownerId = allRefConer.Owner.Id.IntegerValue;
+                                int ownerId = refConn.Owner.Id.IntegerValue;
 
                                 // 오너가 우리 시스템인가?
-                                if (sysownermap.TryGetValue(ownerId, out bool ctrp))
+                                if (pack.SystemOwnerMap.TryGetValue(ownerId, out bool inSystem))
                                 {
-                                    if (ctrp)
+                                    if (inSystem)
                                     {
 
                                         // 반대쪽 월드 좌표/축 계산 (host로)
-                                        XYZ oppWorldorigin = pack.ToHost.OfPoint(allRefConer.Origin);
-
-                                        var oppWorldAxis = TransformAxis(pack.ToHost, GetConnectorAxis(allRefConer));
+                                        XYZ oppWorldorigin = pack.ToHost.OfPoint(refConn.Origin);
 
                                         var oppKey = MakeKey(pack.InstanceIndex,
-                                            allRefConer.Owner.Id.IntegerValue, oppWorldorigin, positionQuantizeFeet);
+                                            refConn.Owner.Id.IntegerValue, oppWorldorigin, positionQuantizeFeet);
 
                                         // 두 커넥터 키가 모두 실제로 존재할 때만 연결
-                                        HashSet<ConnWorldKey> besideAdjset;
-                                        if (adj.TryGetValue(rwc.Key, out besideAdjset) && adj.ContainsKey(oppKey))
+                                        HashSet<ConnWorldKey> recAdj;
+                                        if (adj.TryGetValue(rec.Key, out recAdj) && adj.ContainsKey(oppKey))
                                         {
 
 
-                                            besideAdjset.Add(oppKey);
-                                            adj[oppKey].Add(rwc.Key);
+                                            recAdj.Add(oppKey);
+                                            adj[oppKey].Add(rec.Key);
                                         }
                                     }
                                 }
@@ -324,11 +320,11 @@ namespace MechanicalHangers
             var accessoryFilter = new ElementCategoryFilter(BuiltInCategory.OST_PipeAccessory);
             var mepCategories = new LogicalOrFilter(new List<ElementFilter> { pipeFilter, fittingFilter, accessoryFilter });
 
-            var element_collector = new FilteredElementCollector(pack.Doc)
+            var collector = new FilteredElementCollector(pack.Doc)
                 .WherePasses(mepCategories)
                 .WhereElementIsNotElementType();
 
-            foreach (Element e in element_collector)
+            foreach (Element e in collector)
             {
                 string sname = GetSystemNameSafe(e);
                 if (string.IsNullOrEmpty(sname)) continue;
@@ -340,12 +336,12 @@ namespace MechanicalHangers
             }
 
             // 2) owner들의 커넥터를 world로 뽑기 + adjacency 구성용 원소 만들기
-            foreach (Element owner in element_collector)
+            foreach (Element owner in collector)
             {
-                bool issyswith;
-                if (pack.SystemOwnerMap.TryGetValue(owner.Id.IntegerValue, out issyswith))
+                bool inSystem;
+                if (pack.SystemOwnerMap.TryGetValue(owner.Id.IntegerValue, out inSystem))
                 {
-                    if (issyswith)
+                    if (inSystem)
                     {
                         var connectors = GetConnectors(owner);
 
@@ -800,7 +796,7 @@ namespace MechanicalHangers
             if (!subs.Contains(styleName)) return 0;
 
             var sub = subs[styleName];
-            ElementId ofStyleId = sub.GetGraphicsStyle(GraphicsStyleType.Projection).Id;
+            ElementId styleId = sub.GetGraphicsStyle(GraphicsStyleType.Projection).Id;
 
             var toDelete = new List<ElementId>();
             var curves = new FilteredElementCollector(doc)
@@ -814,7 +810,7 @@ namespace MechanicalHangers
                 var g = ce.LineStyle as GraphicsStyle;
                 if (g == null) continue;
 
-                if (g.Id == ofStyleId)
+                if (g.Id == styleId)
                     toDelete.Add(ce.Id);
             }
             if (toDelete.Count == 0) return 0;
@@ -1144,7 +1140,7 @@ namespace MechanicalHangers
             return owner.Category.Id.IntegerValue == (int)BuiltInCategory.OST_PipeFitting;
         }
 
-        // FittingPipe 요소 판별
+        // PipeFitting 요소 판별
         private static bool IsPipeFittingElement(Element e)
         {
             if (e == null) return false;
@@ -1153,7 +1149,7 @@ namespace MechanicalHangers
             return cat.Id.IntegerValue == (int)BuiltInCategory.OST_PipeFitting;
         }
 
-        // 오너가 파이프(OST_PipeCurves=2008044, MEPCurve)인지
+        // 오너가 파이프(OST_PipeCurves=-2008044, MEPCurve)인지
         private static bool IsOwnerPipe(Connector c)
         {
             if (c == null) return false;
@@ -1190,8 +1186,7 @@ namespace MechanicalHangers
 
                 if (skipZeroLength && start.IsAlmostEqualTo(end)) continue;
 
-                var line = Line.CreateBound(start, end);
-                lines.Add(line);
+                lines.Add(Line.CreateBound(start, end));
             }
 
             return lines;
@@ -1246,7 +1241,6 @@ namespace MechanicalHangers
                    + p.Y.ToString("F3", CultureInfo.InvariantCulture) + ","
                    + p.Z.ToString("F3", CultureInfo.InvariantCulture) + ")";
 
-        //최종 기능을 위한 코드
         // -----------------------------------------------------------------------------
         // 1) End-to-End Lines(Line)별로 OwnerId 리스트를 매핑한다
         //    - runs: trimmedRuns
