@@ -10,14 +10,14 @@ namespace MechanicalHangers.HangerGeometry
         private const double Tolerance = 1e-06;
 
         // Beam uzunluğunun uç bölge oranı
-        private const double StructuralFramingEndZonePercent = 0.1;
+        private const double StructuralFramingEndZoneRatio = 0.1;
 
         // === PARAMETRİK CHECKER DEĞERLERİ ===
         private static readonly HashSet<BuiltInCategory> IgnoredCategories = new HashSet<BuiltInCategory>
         {
-            (BuiltInCategory)(-2008122),
-            (BuiltInCategory)(-2008123),
-            (BuiltInCategory)(-2000032),
+            BuiltInCategory.OST_PipeInsulations,
+            BuiltInCategory.OST_DuctInsulations,
+            BuiltInCategory.OST_Floors,
             (BuiltInCategory)(-2000288),
         };
 
@@ -27,14 +27,14 @@ namespace MechanicalHangers.HangerGeometry
         /// </summary>
         private static readonly HashSet<BuiltInCategory> CriticalCategories = new HashSet<BuiltInCategory>
         {
-            (BuiltInCategory)(-2008049),
-            (BuiltInCategory)(-2001140),
-            (BuiltInCategory)(-2008055),
-            (BuiltInCategory)(-2008010),
-            (BuiltInCategory)(-2008016),
-            (BuiltInCategory)(-2008013),
-            (BuiltInCategory)(-2008099),
-            (BuiltInCategory)(-2001160),
+            BuiltInCategory.OST_PipeFitting,
+            BuiltInCategory.OST_MechanicalEquipment,
+            BuiltInCategory.OST_PipeAccessory,
+            BuiltInCategory.OST_DuctFitting,
+            BuiltInCategory.OST_DuctAccessory,
+            BuiltInCategory.OST_DuctTerminal,
+            BuiltInCategory.OST_Sprinklers,
+            BuiltInCategory.OST_PlumbingFixtures,
         };
 
         /// <summary>
@@ -272,9 +272,9 @@ namespace MechanicalHangers.HangerGeometry
                 rodOutline = new Outline(rodOutline.MinimumPoint, extendedMax);
             }
 
-            var rods = rodOutline.MinimumPoint;
+            var rodMin = rodOutline.MinimumPoint;
             var rodMax = rodOutline.MaximumPoint;
-            debugInfo?.Add($"        [ROD-DBG] Outline: Min=({rods.X*304.8:F0},{rods.Y*304.8:F0},{rods.Z*304.8:F0}) Max=({rodMax.X*304.8:F0},{rodMax.Y*304.8:F0},{rodMax.Z*304.8:F0}) mm");
+            debugInfo?.Add($"        [ROD-DBG] Outline: Min=({rodMin.X*304.8:F0},{rodMin.Y*304.8:F0},{rodMin.Z*304.8:F0}) Max=({rodMax.X*304.8:F0},{rodMax.Y*304.8:F0},{rodMax.Z*304.8:F0}) mm");
 
             Outline expandedOutline = ExpandOutline(rodOutline, 0.01);
 
@@ -448,7 +448,7 @@ namespace MechanicalHangers.HangerGeometry
                     double length = curve.Length;
 
                     // Uç bölge mesafesi
-                    double endZoneDistance = length * StructuralFramingEndZonePercent;
+                    double endZoneDistance = length * StructuralFramingEndZoneRatio;
 
                     // Elemanın yükseklik seviyesi
                     double height = startPoint.Z;
@@ -465,9 +465,7 @@ namespace MechanicalHangers.HangerGeometry
                     double distToEnd = pointAtHeight.DistanceTo(endAtHeight);
 
                     // UÇ BÖLGEDE Mİ?
-                    bool inEndZone = (distToStart <= endZoneDistance || distToEnd <= endZoneDistance);
-
-                    return inEndZone;
+                    return distToStart <= endZoneDistance || distToEnd <= endZoneDistance;
                 }
 
                 // Curve bulunamadı, güvenli tarafta kal (clash kabul et)
@@ -497,7 +495,7 @@ namespace MechanicalHangers.HangerGeometry
                     var startPoint = curve.GetEndPoint(0);
                     var endPoint = curve.GetEndPoint(1);
                     double length = curve.Length;
-                    double endZoneDistance = length * StructuralFramingEndZonePercent;
+                    double endZoneDistance = length * StructuralFramingEndZoneRatio;
                     double height = startPoint.Z;
 
                     var pointAtHeight = new XYZ(point.X, point.Y, height);
@@ -802,9 +800,9 @@ namespace MechanicalHangers.HangerGeometry
         public static void ResetIgnoredCategories()
         {
             IgnoredCategories.Clear();
-            IgnoredCategories.Add((BuiltInCategory)(-2008122));
-            IgnoredCategories.Add((BuiltInCategory)(-2008123));
-            IgnoredCategories.Add((BuiltInCategory)(-2000032));
+            IgnoredCategories.Add(BuiltInCategory.OST_PipeInsulations);
+            IgnoredCategories.Add(BuiltInCategory.OST_DuctInsulations);
+            IgnoredCategories.Add(BuiltInCategory.OST_Floors);
             IgnoredCategories.Add((BuiltInCategory)(-2000288));
         }
     }

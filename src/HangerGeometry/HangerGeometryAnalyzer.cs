@@ -90,8 +90,8 @@ namespace MechanicalHangers.HangerGeometry
                     max = new XYZ(xMax, yMax, zMax);
                 }
 
-                var geomInfo = new BoundingBoxXYZ { Min = min, Max = max };
-                ReportProgress($"BB: ({geomInfo.Min.X*304.8:F1}, {geomInfo.Min.Y*304.8:F1}, {geomInfo.Min.Z*304.8:F1}) -> ({geomInfo.Max.X*304.8:F1}, {geomInfo.Max.Y*304.8:F1}, {geomInfo.Max.Z*304.8:F1}) mm");
+                var solidBounds = new BoundingBoxXYZ { Min = min, Max = max };
+                ReportProgress($"BB: ({solidBounds.Min.X*304.8:F1}, {solidBounds.Min.Y*304.8:F1}, {solidBounds.Min.Z*304.8:F1}) -> ({solidBounds.Max.X*304.8:F1}, {solidBounds.Max.Y*304.8:F1}, {solidBounds.Max.Z*304.8:F1}) mm");
 
                 // Insertion point
                 var insertionPoint = GetInsertionPoint(hangerInstance);
@@ -99,7 +99,7 @@ namespace MechanicalHangers.HangerGeometry
 
                 // 4. CLAMP TESPİTİ - ÖNCE Clamp Tespit Et
                 ReportProgress("CLAMP TESPİTİ BAŞLADI...");
-                var clampResult = DetectClamp(unitedSolid, geomInfo, DebugLog, progressCallback);
+                var clampResult = DetectClamp(unitedSolid, solidBounds, DebugLog, progressCallback);
                 
                 if (!clampResult.Found)
                 {
@@ -113,7 +113,7 @@ namespace MechanicalHangers.HangerGeometry
 
                 // 5. ROD TESPİTİ - SONRA Rod Tespit Et
                 ReportProgress("ROD TESPİTİ BAŞLADI...");
-                var rodResult = DetectRod(unitedSolid, geomInfo, clampResult, DebugLog, progressCallback);
+                var rodResult = DetectRod(unitedSolid, solidBounds, clampResult, DebugLog, progressCallback);
                 if (rodResult.Found)
                 {
                     ReportProgress($"ROD TAMAMLANDI: Ø{rodResult.Radius*2*304.8:F1}mm");
@@ -125,7 +125,7 @@ namespace MechanicalHangers.HangerGeometry
 
                 // 6. Bounds oluştur
                 ReportProgress("Bounds oluşturuluyor...");
-                var result = CreateBounds(clampResult, rodResult, geomInfo, insertionPoint);
+                var result = CreateBounds(clampResult, rodResult, solidBounds, insertionPoint);
                 ReportProgress("ANALİZ TAMAMLANDI");
                 return result;
             }
@@ -224,10 +224,10 @@ namespace MechanicalHangers.HangerGeometry
             if (topSuccess && bottomSuccess)
             {
                 double diff = Math.Abs(topWidth - bottomWidth);
-                double avgWidth = Math.Max(topWidth, bottomWidth);
+                double maxWidth = Math.Max(topWidth, bottomWidth);
                 
                 // Eğer fark %10'dan fazlaysa uyarı ver ama devam et
-                if (diff > avgWidth * 0.10)
+                if (diff > maxWidth * 0.10)
                 {
                     Report($"⚠ UYARI: Ölçümler tutarsız! Fark: {diff*304.8:F1}mm");
                 }
@@ -396,7 +396,7 @@ namespace MechanicalHangers.HangerGeometry
             width = 0;
             
             // Fallback mekanizması: Önce büyük açı ile dene
-            double[] fallbackAngles = { 5, 4, 3, 2, 1 };
+            double[] fallbackAngles = { AngleStepDegrees, 4, 3, 2, 1 };
             
             foreach (double angleStep in fallbackAngles)
             {
@@ -629,7 +629,7 @@ namespace MechanicalHangers.HangerGeometry
             var options = new SolidCurveIntersectionOptions();
             
             // Fallback mekanizması: Clamp ile aynı adaptive approach
-            double[] fallbackAngles = { 5, 4, 3, 2, 1 };
+            double[] fallbackAngles = { AngleStepDegrees, 4, 3, 2, 1 };
             List<RodHitInfo> hits = new List<RodHitInfo>();
             
             foreach (double angleStep in fallbackAngles)
@@ -718,15 +718,15 @@ namespace MechanicalHangers.HangerGeometry
 
             double rodCenterX = rodHits.Average(h => h.HitPoint.X);
             double rodCenterY = rodHits.Average(h => h.HitPoint.Y);
-            double rodTopZold = rodHits.Max(h => h.HitPoint.Z);
+            double rodHitTopZ = rodHits.Max(h => h.HitPoint.Z);
 
             Report($"Rod merkezi (yaklaşık): ({rodCenterX*304.8:F1}, {rodCenterY*304.8:F1}) mm");
-            Report($"Rod TopZ: {rodTopZold*304.8:F1} mm");
+            Report($"Rod TopZ: {rodHitTopZ*304.8:F1} mm");
 
             // === Çap hesabı ===
             Report("Rod çapı hesaplanıyor...");
             
-            XYZ rodCenter = new XYZ(rodCenterX, rodCenterY, rodTopZold);
+            XYZ rodCenter = new XYZ(rodCenterX, rodCenterY, rodHitTopZ);
             
             // X ekseni boyunca tara
             XYZ xDir = new XYZ(1, 0, 0);
@@ -823,8 +823,8 @@ namespace MechanicalHangers.HangerGeometry
             BoundingBoxXYZ bb,
             XYZ insertionPoint)
         {
-            double clampW_m = clamp.Width / 2;
-            double clampD_m = clamp.Depth / 2;
+            double clampHalfWidth = clamp.Width / 2;
+            double clampHalfDepth = clamp.Depth / 2;
             // Clamp yükseklik hesabı - TopZ ve BottomZ arasındaki fark
             // Limit: genişlik veya derinlikten büyük olanın 2 katı
             double detectedHeight = Math.Abs(clamp.TopZ - clamp.BottomZ);
@@ -838,12 +838,12 @@ namespace MechanicalHangers.HangerGeometry
             BoundingBoxXYZ clampBounds = new BoundingBoxXYZ
             {
                 Min = new XYZ(
-                    clamp.CenterPoint.X - clampW_m - insertionPoint.X,
-                    clamp.CenterPoint.Y - clampD_m - insertionPoint.Y,
+                    clamp.CenterPoint.X - clampHalfWidth - insertionPoint.X,
+                    clamp.CenterPoint.Y - clampHalfDepth - insertionPoint.Y,
                     clampBottomZ - insertionPoint.Z),
                 Max = new XYZ(
-                    clamp.CenterPoint.X + clampW_m - insertionPoint.X,
-                    clamp.CenterPoint.Y + clampD_m - insertionPoint.Y,
+                    clamp.CenterPoint.X + clampHalfWidth - insertionPoint.X,
+                    clamp.CenterPoint.Y + clampHalfDepth - insertionPoint.Y,
                     clampTopZ - insertionPoint.Z)
             };
 

@@ -228,8 +228,7 @@ namespace MechanicalHangers.HangerGeometry
 
         private static Level GetAnyLevel(Document doc)
         {
-            var collector = new FilteredElementCollector(doc);
-            return collector.OfClass(typeof(Level)).FirstElement() as Level;
+            return new FilteredElementCollector(doc).OfClass(typeof(Level)).FirstElement() as Level;
         }
 
         public static void ClearCache()
